@@ -187,13 +187,13 @@ namespace NEmuPrinterAPIC
         }
 
         /// <summary>
-        /// This is a write-only variant. It passes no read buffer, a zero read length and a zero
-        /// timeout, so i_timeout is not forwarded.
+        /// This is a write-only variant. It passes no read buffer and a zero read length, and
+        /// forwards i_timeout as the full overload does.
         /// </summary>
         public int DirectIOEx(long i_wlen, byte[] i_wcmd, long i_timeout)
         {
             uint io_rlen = 0;
-            int num = EiDirectIOExA(this.hHDL, (uint) i_wlen, i_wcmd, ref io_rlen, null, 0, false, 0);
+            int num = EiDirectIOExA(this.hHDL, (uint) i_wlen, i_wcmd, ref io_rlen, null, (uint) i_timeout, false, 0);
             this.hLastError = num;
             return num;
         }

@@ -5,6 +5,7 @@ namespace NEmuPrinterAPIC.Tests
     using System.IO;
     using System.Runtime.InteropServices;
     using System.Text;
+    using System.Threading;
     using Xunit;
 
     /// <summary>
@@ -126,6 +127,22 @@ namespace NEmuPrinterAPIC.Tests
             Assert.Equal(num, api.LastError);
             byte size = 2;
             Assert.True(api.GetPrnCapability(1, ref size, rbuf) < 0);
+        }
+
+        [Fact]
+        public void WriteOnlyDirectIOExWaitsForALockUpToItsTimeout()
+        {
+            NEmuPrinterAPIClass holder = Open("directio-lock");
+            NEmuPrinterAPIClass api = Open("directio-lock");
+            Assert.Equal(0, holder.LockPrinter(0));
+            Thread unlocker = new Thread(() =>
+            {
+                Thread.Sleep(200);
+                holder.UnlockPrinter();
+            });
+            unlocker.Start();
+            Assert.Equal(0, api.DirectIOEx(1, new byte[] { 0x10 }, 5000));
+            unlocker.Join();
         }
 
         [Fact]
