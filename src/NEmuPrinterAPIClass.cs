@@ -116,8 +116,8 @@ namespace NEmuPrinterAPIC
 
         public delegate void StatusCallbackHandler(long i_status);
         /// <summary>
-        /// This holds the handle returned by OpenMonPrinter. Zero means no printer has been opened,
-        /// and the Status getter checks for it.
+        /// This holds the handle returned by OpenMonPrinter. Zero means no printer is open, either
+        /// none was opened or CloseMonPrinter closed it, and the Status getter checks for it.
         /// </summary>
         private int hHDL;
         private int hLastError;
@@ -166,6 +166,10 @@ namespace NEmuPrinterAPIC
         {
             int num = EiCloseMonPrinterA(this.hHDL);
             this.hLastError = num;
+            if (num == 0)
+            {
+                this.hHDL = 0;
+            }
             return num;
         }
 
@@ -353,22 +357,24 @@ namespace NEmuPrinterAPIC
         }
 
         /// <summary>
-        /// The field is read twice here, so a handler removed on another thread between the check
-        /// and the call can still be invoked.
+        /// The field is read once into a local, so a handler removed on another thread between the
+        /// check and the call cannot leave a null to be invoked.
         /// </summary>
         protected virtual void OnStatusCallback(long i_status)
         {
-            if (this.StatusCallbackEvent != null)
+            StatusCallbackHandler handler = this.StatusCallbackEvent;
+            if (handler != null)
             {
-                this.StatusCallbackEvent(i_status);
+                handler(i_status);
             }
         }
 
         protected virtual void OnStatusCallbackEx(long i_status, string i_port)
         {
-            if (this.StatusCallbackExEvent != null)
+            StatusCallbackExHandler handler = this.StatusCallbackExEvent;
+            if (handler != null)
             {
-                this.StatusCallbackExEvent(i_status, i_port);
+                handler(i_status, i_port);
             }
         }
 
