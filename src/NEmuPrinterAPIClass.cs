@@ -322,9 +322,8 @@ namespace NEmuPrinterAPIC
         /// </summary>
         public int GetCounter(short i_readno, out long o_readcounter)
         {
-            int num;
             uint num2;
-            num = EiGetCounterA(this.hHDL, i_readno, out num2);
+            int num = EiGetCounterA(this.hHDL, i_readno, out num2);
             this.hLastError = num;
             o_readcounter = num2;
             return num;
@@ -535,7 +534,7 @@ namespace NEmuPrinterAPIC
                 }
                 // A successful status always falls in the range 0 to 0xffffffff, because it is
                 // widened from a uint.
-                return (long) num2;
+                return num2;
             }
         }
     }
