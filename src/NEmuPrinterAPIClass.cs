@@ -460,29 +460,29 @@ namespace NEmuPrinterAPIC
             // subscriptions are not lost.
             add
             {
-                StatusCallbackExHandler comparand = this.StatusCallbackExEvent;
-                StatusCallbackExHandler location;
+                StatusCallbackExHandler original = this.StatusCallbackExEvent;
+                StatusCallbackExHandler current;
                 do
                 {
-                    location = comparand;
-                    StatusCallbackExHandler handler3 = (StatusCallbackExHandler) Delegate.Combine(location, value);
-                    comparand = Interlocked.CompareExchange<StatusCallbackExHandler>(ref this.StatusCallbackExEvent, handler3, location);
+                    current = original;
+                    StatusCallbackExHandler updated = (StatusCallbackExHandler) Delegate.Combine(current, value);
+                    original = Interlocked.CompareExchange<StatusCallbackExHandler>(ref this.StatusCallbackExEvent, updated, current);
                 }
-                while (comparand != location);
+                while (original != current);
             }
             // Removal uses the same compare-and-retry scheme. Removing a handler that was never
             // added leaves the list unchanged.
             remove
             {
-                StatusCallbackExHandler comparand = this.StatusCallbackExEvent;
-                StatusCallbackExHandler location;
+                StatusCallbackExHandler original = this.StatusCallbackExEvent;
+                StatusCallbackExHandler current;
                 do
                 {
-                    location = comparand;
-                    StatusCallbackExHandler handler3 = (StatusCallbackExHandler) Delegate.Remove(location, value);
-                    comparand = Interlocked.CompareExchange<StatusCallbackExHandler>(ref this.StatusCallbackExEvent, handler3, location);
+                    current = original;
+                    StatusCallbackExHandler updated = (StatusCallbackExHandler) Delegate.Remove(current, value);
+                    original = Interlocked.CompareExchange<StatusCallbackExHandler>(ref this.StatusCallbackExEvent, updated, current);
                 }
-                while (comparand != location);
+                while (original != current);
             }
         }
 
@@ -490,27 +490,27 @@ namespace NEmuPrinterAPIC
         {
             add
             {
-                StatusCallbackHandler comparand = this.StatusCallbackEvent;
-                StatusCallbackHandler location;
+                StatusCallbackHandler original = this.StatusCallbackEvent;
+                StatusCallbackHandler current;
                 do
                 {
-                    location = comparand;
-                    StatusCallbackHandler handler3 = (StatusCallbackHandler) Delegate.Combine(location, value);
-                    comparand = Interlocked.CompareExchange<StatusCallbackHandler>(ref this.StatusCallbackEvent, handler3, location);
+                    current = original;
+                    StatusCallbackHandler updated = (StatusCallbackHandler) Delegate.Combine(current, value);
+                    original = Interlocked.CompareExchange<StatusCallbackHandler>(ref this.StatusCallbackEvent, updated, current);
                 }
-                while (comparand != location);
+                while (original != current);
             }
             remove
             {
-                StatusCallbackHandler comparand = this.StatusCallbackEvent;
-                StatusCallbackHandler location;
+                StatusCallbackHandler original = this.StatusCallbackEvent;
+                StatusCallbackHandler current;
                 do
                 {
-                    location = comparand;
-                    StatusCallbackHandler handler3 = (StatusCallbackHandler) Delegate.Remove(location, value);
-                    comparand = Interlocked.CompareExchange<StatusCallbackHandler>(ref this.StatusCallbackEvent, handler3, location);
+                    current = original;
+                    StatusCallbackHandler updated = (StatusCallbackHandler) Delegate.Remove(current, value);
+                    original = Interlocked.CompareExchange<StatusCallbackHandler>(ref this.StatusCallbackEvent, updated, current);
                 }
-                while (comparand != location);
+                while (original != current);
             }
         }
 
